@@ -98,7 +98,6 @@ namespace ServerConfigSync
                 int token = pkg.ReadInt();
                 int index = pkg.ReadInt();
                 int count = pkg.ReadInt();
-                int total = pkg.ReadInt();
                 int length = pkg.ReadInt();
                 // The length is sent twice and must match, and is capped at 250000 bytes, so a
                 // corrupt header fails before a large buffer is read.
