@@ -68,7 +68,7 @@ public abstract class ConfigEntryBase(ConfigFile configFile, ConfigDefinition de
     public ConfigDefinition Definition { get; } = definition;
     public ConfigDescription Description { get; } = description;
     public Type SettingType { get; } = settingType;
-    public abstract object BoxedValue { get; set; }
+    internal abstract object BoxedValue { get; set; }
 
     public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
@@ -105,7 +105,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
         }
     }
 
-    public override object BoxedValue
+    internal override object BoxedValue
     {
         get => Value;
         set => Value = (T)value;

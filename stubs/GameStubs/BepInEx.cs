@@ -35,13 +35,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info)
-                ? info : new PluginInfo { Metadata = metadata };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
             Logger = new ManualLogSource(metadata.Name);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }

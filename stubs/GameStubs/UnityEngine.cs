@@ -16,7 +16,7 @@ public class MonoBehaviour
 public enum KeyCode
 {
     None,
-    F1 = 282,
+    F1,
     F2,
     F3,
     F4,
