@@ -110,7 +110,7 @@ public class JobTests
         var link = new Link();
         Assert.Equal(World.ServerListening.Motto.Value, Own.Motto.Value);
         Assert.Contains("3 differ from your own values", World.TakeOutput());
-        World.Plugin.SendMessage("Update");
+        World.SyncPlugin.SendMessage("Update");
         Assert.Contains("[HUD TopLeft] Server settings applied: 3 value(s) in 2 mod(s)", World.TakeOutput());
     }
 

@@ -52,7 +52,7 @@ internal static class World
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "scs-" + Guid.NewGuid().ToString("N"));
     public static readonly ListeningTestMod ServerListening, ClientListening;
     public static readonly StartupTestMod ServerStartup, ClientStartup;
-    public static readonly BaseUnityPlugin Plugin;
+    public static readonly BaseUnityPlugin SyncPlugin;
     private static readonly StringWriter Output = new StringWriter();
     private static Type _jotunnTag;
 
@@ -63,11 +63,11 @@ internal static class World
         ClientListening = Wake<ListeningTestMod>();
         ClientStartup = Wake<StartupTestMod>();
         Chainloader.Initialize(Path.Combine(Root, "server"));
-        Chainloader.Load(typeof(ServerConfigSync.Plugin).Assembly);
+        Chainloader.Load(typeof(Plugin).Assembly);
         Chainloader.Load(typeof(World).Assembly);
         Chainloader.Load(EmitMod("test.serversync", "ServerSync.ConfigSync"));
         Chainloader.Load(EmitMod("test.ownsync", "MyConfigSyncer"));
-        Plugin = Chainloader.PluginInfos["Pelvotix.ServerConfigSync"].Instance;
+        SyncPlugin = Chainloader.PluginInfos["Pelvotix.ServerConfigSync"].Instance;
         ServerListening = (ListeningTestMod)Chainloader.PluginInfos["test.listening"].Instance;
         ServerStartup = (StartupTestMod)Chainloader.PluginInfos["test.startup"].Instance;
         ClientSide.ResolveConfig = guid => guid == "test.listening" ? ClientListening.Config
@@ -79,10 +79,10 @@ internal static class World
     {
         new ZNet(false, "").Shutdown();
         new ZNet(true, "").Shutdown();
-        ServerConfigSync.Plugin.ServerEnabled.Value = ServerConfigSync.Plugin.AcceptServerConfig.Value = true;
-        ServerConfigSync.Plugin.RequireClientMod.Value = ServerConfigSync.Plugin.LiveUpdates.Value = false;
-        ServerConfigSync.Plugin.Mode.Value = SyncMode.All;
-        ServerConfigSync.Plugin.PluginList.Value = "";
+        Plugin.ServerEnabled.Value = Plugin.AcceptServerConfig.Value = true;
+        Plugin.RequireClientMod.Value = Plugin.LiveUpdates.Value = false;
+        Plugin.Mode.Value = SyncMode.All;
+        Plugin.PluginList.Value = "";
         Set(ServerListening, 5, "server", KeyCode.F2);
         Set(ClientListening, 1, "mine", KeyCode.F1);
         (ServerStartup.Speed.Value, ServerStartup.Webhook.Value) = (2f, "https://hooks.example.invalid/server");
@@ -189,7 +189,7 @@ internal sealed class Link
         var output = "";
         for (var deadline = DateTime.UtcNow.AddSeconds(15); !output.Contains("Reloaded") && DateTime.UtcNow < deadline; Thread.Sleep(100))
         {
-            World.Plugin.SendMessage("Update");
+            World.SyncPlugin.SendMessage("Update");
             output += World.TakeOutput();
         }
         Pump();
