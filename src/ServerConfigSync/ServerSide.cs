@@ -20,6 +20,7 @@ internal static class ServerSide
     {
         public int Protocol;
         public string Version;
+        public int SentTransferId;
     }
 
     /// <summary>
@@ -144,6 +145,7 @@ internal static class ServerSide
             pkg.Write(_chunks[i]);
             rpc.Invoke("ServerConfigSync_Data", pkg);
         }
+        if (Clients.TryGetValue(rpc, out var info)) info.SentTransferId = _transferId;
     }
 
     private static ZNetPeer FindPeer(ZRpc rpc)
@@ -181,7 +183,8 @@ internal static class ServerSide
         catch (Exception e)
         {
             Plugin.Log.LogWarning($"Live updates disabled, cannot watch the config folder: {e.Message}");
-            // Cleared so a later hello can try again.
+            // Disposed and cleared so a later hello can try again.
+            _watcher?.Dispose();
             _watcher = null;
         }
     }
@@ -258,15 +261,18 @@ internal static class ServerSide
         }
 
         if (reloaded.Count == 0) return; // changed files we do not know, or the core config itself
-        // A reload that leaves the payload identical pushes nothing.
-        if (!Rebuild()) return;          // already in sync with what players have
+        // Players that already have the current payload get nothing, so a reload that leaves it
+        // identical pushes nothing.
+        Rebuild();
         if (!Plugin.ServerEnabled.Value) return;
 
         var pushed = 0;
         foreach (var peer in ZNet.instance.GetPeers())
         {
-            // Only players that finished connecting and speak protocol 1 receive the push.
-            if (peer.IsReady() && Clients.TryGetValue(peer.m_rpc, out var info) && info.Protocol == 1)
+            // Only players that finished connecting, speak protocol 1 and lack this payload receive
+            // the push.
+            if (peer.IsReady() && Clients.TryGetValue(peer.m_rpc, out var info) && info.Protocol == 1 &&
+                info.SentTransferId != _transferId)
             {
                 Send(peer.m_rpc);
                 pushed++;
