@@ -64,7 +64,7 @@ namespace ServerConfigSync
 
             var hello = new ZPackage();
             hello.Write(1);
-            hello.Write("0.1.3");
+            hello.Write(Plugin.Version);
             peer.m_rpc.Invoke("ServerConfigSync_Hello", new object[] { hello });
         }
 
@@ -147,7 +147,7 @@ namespace ServerConfigSync
                     {
                         // This mod's own settings are never taken from the server, so the server
                         // cannot switch off AcceptServerConfig.
-                        if (plugin.Key == "Pelvotix.ServerConfigSync") continue; // own settings are never touched
+                        if (plugin.Key == Plugin.Guid) continue; // own settings are never touched
                         var file = ResolveConfig(plugin.Key);
                         if (file == null)
                         {
