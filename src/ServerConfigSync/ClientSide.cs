@@ -91,7 +91,7 @@ namespace ServerConfigSync
                 int version = pkg.ReadInt();
                 if (version != 1)
                 {
-                    Plugin.Log.LogWarning($"Server uses ServerConfigSync protocol {version}, this client uses {1}. Update the mod. Nothing applied.");
+                    Plugin.Log.LogWarning($"Server uses ServerConfigSync protocol {version}, this client uses 1. Update the mod. Nothing applied.");
                     return;
                 }
 

@@ -98,7 +98,7 @@ internal static class ServerSide
         if (info.Protocol != 1)
         {
             Plugin.Log.LogWarning($"{peer.m_playerName} uses ServerConfigSync protocol {info.Protocol}, " +
-                                  $"this server uses {1}; nothing sent.");
+                                  "this server uses 1; nothing sent.");
             return;
         }
         if (!Plugin.ServerEnabled.Value) return;
