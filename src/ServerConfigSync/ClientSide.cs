@@ -65,7 +65,7 @@ namespace ServerConfigSync
             var hello = new ZPackage();
             hello.Write(1);
             hello.Write(Plugin.Version);
-            peer.m_rpc.Invoke("ServerConfigSync_Hello", new object[] { hello });
+            peer.m_rpc.Invoke("ServerConfigSync_Hello", hello);
         }
 
         private static void OnData(ZRpc rpc, ZPackage pkg)

@@ -81,7 +81,7 @@ internal static class ServerSide
         Plugin.Log.LogWarning($"Rejecting {Describe(rpc)}: ServerConfigSync is required on this server " +
                               (info == null ? "and the client does not have it." : $"but the client uses protocol {info.Protocol}."));
         // Reported to the client as a version error, so it gets the standard mismatch message.
-        rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
+        rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
         return false;
     }
 
